@@ -1,6 +1,6 @@
 using ComFunctionsLib.Integrations;
-using VELLENOExtentionLibrary;
-using VELLENOExtentionLibrary.Models;
+using IMSExtentionLibrary;
+using IMSExtentionLibrary.Models;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -49,7 +49,7 @@ namespace ComFunctionsLib.Helpers
             return (HttpWebResponse)httpWebRequest.GetResponse();
         }
 
-        public static async Task<HttpResponseMessage> PostFormDataAsync(string URL, Dictionary<string, string> body, string AuthToken = "", Dictionary<string, string> headers = null, CancellationTokenSource cts = null)
+        public static async Task<HttpResponseMessage> PostFormDataAsync(this string URL, Dictionary<string, string> body, string AuthToken = "", Dictionary<string, string> headers = null, CancellationTokenSource cts = null)
         {
             if (cts == null)
             {
@@ -86,7 +86,7 @@ namespace ComFunctionsLib.Helpers
 
         }
 
-        public static async Task<HttpResponseMessage> PostDataAsync(string URL, object body, string AuthToken = "", IDictionary<string, string> headers = null, HttpMethod httpMethod = null, CancellationTokenSource cts = null)
+        public static async Task<HttpResponseMessage> PostDataAsync(this string URL, object body, string AuthToken = "", IDictionary<string, string> headers = null, HttpMethod httpMethod = null, CancellationTokenSource cts = null)
         {
             if (httpMethod == null)
             {
@@ -131,7 +131,7 @@ namespace ComFunctionsLib.Helpers
         }
 
 
-        public static async Task<FunctionResponse<T>> parseWebResponse<T>(HttpResponseMessage response, params string[] messageKey)
+        public static async Task<FunctionResponse<T>> parseWebResponse<T>(this HttpResponseMessage response, params string[] messageKey)
         {
             if (response.Content != null)
             {
@@ -150,6 +150,10 @@ namespace ComFunctionsLib.Helpers
             {
                 return new FunctionResponse<T> { status = "error", Message = string.Format("{0} : {1}", response.StatusCode, response.ReasonPhrase) };
             }
+        }
+        public static async Task<FunctionResponse<JObject>> parseWebResponse(this Task<HttpResponseMessage> response, params string[] messageKey)
+        {
+            return await parseWebResponse<JObject>(await response, messageKey);
         }
         public static string parseWebError(string responseStr, params string[] messegeKey)
         {

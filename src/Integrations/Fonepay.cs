@@ -23,8 +23,9 @@ namespace ComFunctionsLib.Integrations
         public double amount { get; }
         public string remarks1 { get; }
         public string remarks2 { get; }
-        private readonly string fonepayQrUrl = "https://merchantapi.fonepay.com/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrDownload";
-        private readonly string statusUrl = "https://merchantapi.fonepay.com/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrGetStatus";
+        // FONEPAY_BASE_URL, when set, takes the place of the gateway's address.
+        private readonly string fonepayQrUrl = System.Environment.GetEnvironmentVariable("FONEPAY_BASE_URL").Coalesce("https://merchantapi.fonepay.com") + "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrDownload";
+        private readonly string statusUrl = System.Environment.GetEnvironmentVariable("FONEPAY_BASE_URL").Coalesce("https://merchantapi.fonepay.com") + "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrGetStatus";
 
         public Fonepay(string merchantCode, string secretKey, string userName, string password, string prn, double amount, string remarks1, string remarks2)
         {
@@ -51,7 +52,7 @@ namespace ComFunctionsLib.Integrations
                 password,
                 merchantCode,
                 prn = guid.Coalesce(prn),
-                dataValidation = ImsCryptoService.HMAC_SHA512(guid + "," + merchantCode, this.secretKey)
+                dataValidation = ImsCryptoService.HMAC_SHA512(guid.Coalesce(prn) + "," + merchantCode, this.secretKey)
             };
             var result = await statusUrl.PostDataAsync(JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(payload)), "", null, null, cts).parseWebResponse();
             if (result.IsSuccess)

@@ -24,7 +24,8 @@ namespace ComFunctionsLib.Integrations
         public string clientId { get; set; }
         public string clientApiKey { get; set; }
         public string secretKey { get; set; }
-        private readonly string hamroPayBaseUrl = "https://payclient.hamropatro.com";
+        // HAMROPAY_BASE_URL, when set, takes the place of the gateway's address.
+        private readonly string hamroPayBaseUrl = Environment.GetEnvironmentVariable("HAMROPAY_BASE_URL").Coalesce("https://payclient.hamropatro.com");
         public string conString { get; private set; }
         public HamroPay(
             string merchantId, 
@@ -110,10 +111,10 @@ namespace ComFunctionsLib.Integrations
                 var messageFromStatus = response.GetValue("message")?.ToString() ?? "";
                 var IdempotentId = response.GetValue("idempotentId")?.ToString() ?? "";
                 // If the provider's status text does not name a PaymentStatus member
-                // (case-insensitive), TryParse leaves the default value, so unknown states come
-                // back as NotInitiated.
+                // (case-insensitive), unknown states come back as NotInitiated.
                 var statusFromEnum = PaymentStatus.NotInitiated;
-                Enum.TryParse<PaymentStatus>(status, true, out statusFromEnum);
+                if (!Enum.TryParse<PaymentStatus>(status, true, out statusFromEnum))
+                    statusFromEnum = PaymentStatus.NotInitiated;
                 return (new TranStatusResponse(statusFromEnum, messageFromStatus, IdempotentId));
             }
             else

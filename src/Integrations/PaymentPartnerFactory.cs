@@ -7,12 +7,13 @@ using System.Threading;
 namespace ComFunctionsLib.Integrations {
     public static class PaymentPartnerFactory {
         /// <summary>
-        /// Reads a private runtime field by reflection, so it depends on the framework's internal
-        /// field name and will throw if that field does not exist.
+        /// Reads a private runtime field by reflection: m_disposed on .NET Framework, _disposed on
+        /// Mono.
         /// </summary>
         public static bool IsDisposed(this CancellationTokenSource cts)
         {
-            return (bool)cts.GetType().GetField("m_disposed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cts);
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            return (bool)(cts.GetType().GetField("m_disposed", flags) ?? cts.GetType().GetField("_disposed", flags)).GetValue(cts);
         }
         /// <summary>
         /// Records one payment attempt; any database error is written to the log and swallowed, so

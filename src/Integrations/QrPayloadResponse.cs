@@ -13,7 +13,7 @@ namespace ComFunctionsLib.Integrations {
         /// </summary>
         public string traceId { get; }
         public T config { get; }
-        public QrPayloadResponse(bool status, string message, string qrString,string traceId, T config)
+        public QrPayloadResponse(bool status, string message, string qrString = null, string traceId = null, T config = null)
         {
             this.status = status;
             this.message = message;

@@ -45,7 +45,7 @@ namespace ComFunctionsLib.Integrations
         {
             var url = BaseUrl + "/api/MerchantTransaction/MerchantDynamicQR";
             var body = getBody();
-            var response = await url.PostDataAsync(body, "Bearer " + token, cancellationTokenSource: cts);
+            var response = await url.PostDataAsync(body, "Bearer " + token, cts: cts);
             // "Message" is the field the response parser reads for error text.
             var web = await response.parseWebResponse<JObject>("Message");
             ComFunctionLog.WriteLog("SmartQr Response : " + web.Message);
@@ -79,7 +79,7 @@ namespace ComFunctionsLib.Integrations
                 purchaseId = string.IsNullOrEmpty(guid) ? this.guid : guid,
                 amt = billAmount.ToString("#0.00"),
             };
-            var response = await waitingURL.PostDataAsync(body, "Bearer " + token, cancellationTokenSource: cts);
+            var response = await waitingURL.PostDataAsync(body, "Bearer " + token, cts: cts);
             var web = await response.parseWebResponse<JObject>("Message");
             if (web.IsSuccess)
             {
@@ -137,7 +137,7 @@ namespace ComFunctionsLib.Integrations
         public async Task<string> getSocketEndpoint()
         {
             var URL = BaseUrl + "/api/websocket-connect";
-            var response = await URL.PostDataAsync(null, "Bearer " + token, method: HttpMethod.Get);
+            var response = await URL.PostDataAsync(null, "Bearer " + token, httpMethod: HttpMethod.Get);
             var web = await response.parseWebResponse<JObject>();
             ComFunctionLog.WriteLog("SmartQr WebSocketEndpoint Response : " + web.Message);
             if (web.IsSuccess)

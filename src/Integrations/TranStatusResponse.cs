@@ -7,7 +7,7 @@ namespace ComFunctionsLib.Integrations {
         public PaymentStatus status { get; }
         public string message { get; }
         public string traceId { get; }
-        public TranStatusResponse(PaymentStatus status, string message, string traceId)
+        public TranStatusResponse(PaymentStatus status, string message, string traceId = null)
         {
             this.status = status;
             this.message = message;

@@ -90,7 +90,7 @@ namespace ComFunctionsLib.Integrations
             var hashStr = GetHashString(requestBody, SecretKey);
             // The sign is added after hashing, so it is never part of its own hash string.
             requestBody.Add("sign", ImsCryptoService.SHA512(hashStr).ToUpper());
-            var response = await (BaseUrl + "/querypayment").PostDataAsync(requestBody, cancellationTokenSource: cts);
+            var response = await (BaseUrl + "/querypayment").PostDataAsync(requestBody, cts: cts);
             var responseObj = await response.parseWebResponse<JObject>();
             var result = responseObj.result;
             // Both HTTP success and api_status "success" are needed. Any other paid state, or no
@@ -142,7 +142,7 @@ namespace ComFunctionsLib.Integrations
             var requestBody = GetBody(body);
             var hashStr = GetHashString(requestBody, SecretKey);
             requestBody.Add("sign", ImsCryptoService.SHA512(hashStr).ToUpper());
-            var response = await (BaseUrl + "/initiatepayment").PostDataAsync(requestBody, cancellationTokenSource: cts);
+            var response = await (BaseUrl + "/initiatepayment").PostDataAsync(requestBody, cts: cts);
             var responseObj = await response.parseWebResponse<JObject>("error_description");
             var result = responseObj.result;
             // A null result or a missing api_status counts as failure and does not throw.
