@@ -24,9 +24,11 @@ namespace ComFunctionsLib.Tests
             Assert.EndsWith(" : second", lines[1]);
             Assert.True(DateTime.TryParse(lines[1].Substring(0, lines[1].Length - " : second".Length), out _));
 
-            try { throw new InvalidOperationException("outer", new ArgumentException("inner cause")); }
-            catch (Exception ex) { ComFunctionLog.WriteException(ex); }
-            var log = File.ReadAllText(Path.Combine(Environment.CurrentDirectory, "ExceptionLog.txt"));
+            var log = Stand.Appended("ExceptionLog.txt", () =>
+            {
+                try { throw new InvalidOperationException("outer", new ArgumentException("inner cause")); }
+                catch (Exception ex) { ComFunctionLog.WriteException(ex); }
+            });
             Assert.Contains(" : inner cause", log);
             Assert.Contains(nameof(WriteLog_appends_a_timestamped_line_and_WriteException_the_inner_message_and_trace), log);
         }
