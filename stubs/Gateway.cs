@@ -74,10 +74,14 @@ namespace Stubs
             catch (Refusal refusal) { code = refusal.Code; reply = refusal.Body; }
             catch (Exception ex) { code = 400; reply = new JObject { ["message"] = ex.Message }; }
             var bytes = Encoding.UTF8.GetBytes(reply.ToString());
-            context.Response.StatusCode = code;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = code;
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (Exception) { } // the listener has already answered, or the client has gone
         }
 
         JObject Route(HttpListenerRequest request, string text)

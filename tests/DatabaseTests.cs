@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ComFunctionsLib.Tests
@@ -66,6 +68,21 @@ namespace ComFunctionsLib.Tests
             config.socketEndpoint = "wss://example.invalid";
             config.terminalCode = "T1";
             Assert.Equal(new[] { "socketEndpoint", "terminalCode" }, changed);
+        }
+
+        [Fact]
+        public async Task NepalPay_signs_with_the_certificate_password_saved_in_the_table()
+        {
+            using (var server = new SqlServer(0))
+            {
+                var nepalPay = PaymentTests.NepalPay(server.ConnectionString);
+                await Assert.ThrowsAnyAsync<CryptographicException>(() => nepalPay.getQrPayload<NepalPayConfig>());
+                var config = NepalPayConfig.getNepalPayConfig(server.ConnectionString);
+                config.certificatePwd = Stand.Setting("nepalpay", "certificatePassword");
+                NepalPayConfig.saveNepalPayConfig(config);
+                var qr = await nepalPay.getQrPayload<NepalPayConfig>();
+                Assert.True(qr.status, qr.message);
+            }
         }
 
         [Fact]
