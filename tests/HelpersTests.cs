@@ -13,7 +13,7 @@ namespace ComFunctionsLib.Tests
     public class HelpersTests
     {
         [Fact]
-        public void WriteLog_appends_a_timestamped_line_and_WriteException_the_inner_message_and_trace()
+        public void WriteLog_and_WriteYarsaLog_append_a_timestamped_line_and_WriteException_the_inner_message_and_trace()
         {
             var file = Path.Combine(Environment.CurrentDirectory, "TestWriteLog.txt");
             File.Delete(file);
@@ -24,13 +24,15 @@ namespace ComFunctionsLib.Tests
             Assert.EndsWith(" : second", lines[1]);
             Assert.True(DateTime.TryParse(lines[1].Substring(0, lines[1].Length - " : second".Length), out _));
 
+            Assert.EndsWith(" : yarsa line" + Environment.NewLine, Stand.Appended("YarsaLog.txt", () => ComFunctionLog.WriteYarsaLog("yarsa line")));
+
             var log = Stand.Appended("ExceptionLog.txt", () =>
             {
                 try { throw new InvalidOperationException("outer", new ArgumentException("inner cause")); }
                 catch (Exception ex) { ComFunctionLog.WriteException(ex); }
             });
             Assert.Contains(" : inner cause", log);
-            Assert.Contains(nameof(WriteLog_appends_a_timestamped_line_and_WriteException_the_inner_message_and_trace), log);
+            Assert.Contains(nameof(WriteLog_and_WriteYarsaLog_append_a_timestamped_line_and_WriteException_the_inner_message_and_trace), log);
         }
 
         [Fact]

@@ -24,8 +24,9 @@ namespace ComFunctionsLib.Integrations
         public string remarks1 { get; }
         public string remarks2 { get; }
         // FONEPAY_BASE_URL, when set, takes the place of the gateway's address.
-        private readonly string fonepayQrUrl = System.Environment.GetEnvironmentVariable("FONEPAY_BASE_URL").Coalesce("https://merchantapi.fonepay.com") + "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrDownload";
-        private readonly string statusUrl = System.Environment.GetEnvironmentVariable("FONEPAY_BASE_URL").Coalesce("https://merchantapi.fonepay.com") + "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrGetStatus";
+        private static string fonepayBaseUrl => System.Environment.GetEnvironmentVariable("FONEPAY_BASE_URL").Coalesce("https://merchantapi.fonepay.com");
+        private readonly string fonepayQrUrl = fonepayBaseUrl + "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrDownload";
+        private readonly string statusUrl = fonepayBaseUrl + "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrGetStatus";
 
         public Fonepay(string merchantCode, string secretKey, string userName, string password, string prn, double amount, string remarks1, string remarks2)
         {
