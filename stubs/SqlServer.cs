@@ -69,7 +69,11 @@ namespace Stubs
                         else if (type == 0x10)
                             Login(w);
                         else if (type == 0x01)
-                            Execute(w, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)), new List<KeyValuePair<string, string>>());
+                        {
+                            // A batch: ALL_HEADERS, whose first four bytes are its length, then the text.
+                            var headers = BitConverter.ToInt32(message, 0);
+                            Execute(w, Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<KeyValuePair<string, string>>());
+                        }
                         else if (type == 0x03)
                             Rpc(w, message);
                         else
