@@ -200,7 +200,7 @@ namespace Stubs
                 case "/initiatepayment":
                     {
                         WeChatPay(body);
-                        var tx = Issue((string)body["guid"], "wechatpay", body["api_id"], $"{body["amount"]}.{body["cent"]}");
+                        var tx = Issue((string)body["guid"], "wechatpay", body["api_id"], $"{body["amount"]}.{(int)body["cent"]:00}");
                         return new JObject { ["api_status"] = "success", ["qr_string"] = tx.Qr, ["payment_id"] = tx.TraceId, ["identifier"] = body["guid"], ["passkey"] = Guid.NewGuid().ToString("N") };
                     }
                 case "/querypayment":
