@@ -99,17 +99,15 @@ namespace Stubs
 
                 case "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrDownload":
                     {
-                        var merchant = Fonepay(body);
                         string prn = (string)body["prn"], amount = ((double)body["amount"]).ToString();
-                        Check((string)body["dataValidation"] == Hex(new HMACSHA512(Utf8((string)merchant["secretKey"])), $"{amount},{prn},{merchant["merchantCode"]},Sales,Sales"), 400, "message", "Data validation failed");
-                        var tx = Issue(prn, "fonepay", merchant["merchantCode"], amount);
+                        Fonepay(body, amount, prn, body["merchantCode"], "Sales", "Sales");
+                        var tx = Issue(prn, "fonepay", body["merchantCode"], amount);
                         return new JObject { ["success"] = true, ["qrMessage"] = tx.Qr, ["thirdpartyQrWebSocketUrl"] = BaseUrl.Replace("http", "ws") + "/fonepay/" + prn };
                     }
                 case "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrGetStatus":
                     {
-                        var merchant = Fonepay(body);
                         string prn = (string)body["prn"];
-                        Check((string)body["dataValidation"] == Hex(new HMACSHA512(Utf8((string)merchant["secretKey"])), prn + "," + merchant["merchantCode"]), 400, "message", "Data validation failed");
+                        Fonepay(body, prn, body["merchantCode"]);
                         var tx = Find(prn);
                         return new JObject { ["paymentStatus"] = tx == null ? "failed" : tx.Paid ? "success" : "pending", ["fonepayTraceId"] = tx?.TraceId };
                     }
@@ -290,11 +288,12 @@ namespace Stubs
             Check(authorization.StartsWith("Bearer ") && tokens.TryGetValue(authorization.Substring(7), out var owner) && owner == partner, 401, key, "Authorization has been denied for this request.");
         }
 
-        static JToken Fonepay(JObject body)
+        /// <summary>Checks the credentials and dataValidation over the given fields, joined by commas.</summary>
+        static void Fonepay(JObject body, params object[] signed)
         {
             var merchant = Settings["fonepay"];
             Check(new[] { "username", "password", "merchantCode" }.All(k => (string)body[k] == (string)merchant[k]), 401, "message", "Invalid merchant credentials");
-            return merchant;
+            Check((string)body["dataValidation"] == Hex(new HMACSHA512(Utf8((string)merchant["secretKey"])), string.Join(",", signed)), 400, "message", "Data validation failed");
         }
 
         /// <summary>Checks the client headers and the Signature over merchantId, the given fields, client id and API key.</summary>
