@@ -6,6 +6,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -99,7 +100,7 @@ namespace Stubs
 
                 case "/api/merchant/merchantDetailsForThirdParty/thirdPartyDynamicQrDownload":
                     {
-                        string prn = (string)body["prn"], amount = ((double)body["amount"]).ToString();
+                        string prn = (string)body["prn"], amount = ((double)body["amount"]).ToString(CultureInfo.InvariantCulture);
                         Fonepay(body, amount, prn, body["merchantCode"], "Sales", "Sales");
                         var tx = Issue(prn, "fonepay", body["merchantCode"], amount);
                         return new JObject { ["success"] = true, ["qrMessage"] = tx.Qr, ["thirdpartyQrWebSocketUrl"] = BaseUrl.Replace("http", "ws") + "/fonepay/" + prn };
@@ -161,10 +162,10 @@ namespace Stubs
                         NepalPay(request, body);
                         var tx = Find((string)body["merchantTxnId"]);
                         Check(tx != null, 404, "responseMessage", "Transaction not found", "responseStatus");
-                        var entries = new JArray();
-                        if (tx.Paid)
-                            entries.Add(new JObject { ["debitStatus"] = "000", ["creditStatus"] = "000", ["nQrTxnId"] = tx.TraceId });
-                        return new JObject { ["responseStatus"] = "SUCCESS", ["responseBody"] = entries };
+                        var reply = new JObject { ["responseStatus"] = "SUCCESS" };
+                        if (tx.Paid) // no responseBody until a payment is recorded
+                            reply["responseBody"] = new JArray { new JObject { ["debitStatus"] = "000", ["creditStatus"] = "000", ["nQrTxnId"] = tx.TraceId } };
+                        return reply;
                     }
 
                 case "/token":

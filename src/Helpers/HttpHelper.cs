@@ -25,7 +25,7 @@ namespace ComFunctionsLib.Helpers
             string reqContent = "'Url' : '" + URL + "', 'body' : '" + dataBody + "'";
             ComFunctionLog.WriteLog(reqContent, "NFCLog.txt");
 
-            byte[] buffer = Encoding.ASCII.GetBytes(dataBody);
+            byte[] buffer = Encoding.UTF8.GetBytes(dataBody);
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.ContentLength = (long)buffer.Length;
@@ -81,7 +81,7 @@ namespace ComFunctionsLib.Helpers
                     }
                     Request.Content = frmContent;
                 }
-                return await client.SendAsync(Request);
+                return await client.SendAsync(Request, cts.Token);
             }
 
         }
@@ -211,6 +211,10 @@ namespace ComFunctionsLib.Helpers
                 return true;
             }
             catch (SocketException)
+            {
+                return false;
+            }
+            catch (UriFormatException)
             {
                 return false;
             }

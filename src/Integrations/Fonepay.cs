@@ -82,7 +82,7 @@ namespace ComFunctionsLib.Integrations
                 username,
                 password,
                 merchantCode,
-                dataValidation = ImsCryptoService.HMAC_SHA512($"{this.amount},{this.prn},{this.merchantCode},Sales,Sales", this.secretKey),
+                dataValidation = ImsCryptoService.HMAC_SHA512($"{this.amount.ToString(System.Globalization.CultureInfo.InvariantCulture)},{this.prn},{this.merchantCode},Sales,Sales", this.secretKey),
                 amount,
                 remarks1,
                 prn = this.prn,

@@ -198,12 +198,12 @@ namespace ComFunctionsLib.Integrations
             {
                 JObject result = response.result;
                 var responseStatus = result.GetValue("responseStatus")?.ToString() ?? "";
-                // An absent responseBody deserializes from an empty string, which gives null; the
-                // loop below then throws when the status is "SUCCESS".
+                // An absent responseBody deserializes from an empty string, which gives null, and
+                // is read as no entries yet.
                 var responseBody = JsonConvert.DeserializeObject<List<JObject>>(result.GetValue("responseBody")?.ToString()??"");
 
                 
-                if (responseStatus =="SUCCESS")
+                if (responseStatus =="SUCCESS" && responseBody != null)
                 {
                     foreach (var item in responseBody)
                     {
