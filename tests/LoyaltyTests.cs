@@ -1,5 +1,4 @@
 using ComFunctionsLib.Helpers;
-using ComFunctionsLib.Integrations;
 using ComFunctionsLib.Integrations.Loyalty;
 using Newtonsoft.Json.Linq;
 using System;
@@ -71,8 +70,7 @@ namespace ComFunctionsLib.Tests
                 Assert.NotEmpty(JObject.Parse(new StreamReader(response.GetResponseStream()).ReadToEnd()).Value<string>("access_token"));
             }
             // Non-ASCII text reaches the server as sent: the hash over the reference still holds.
-            var moco = new Moco(BaseUrl, null, Setting("moco", "mid"), Setting("moco", "oid"), Setting("moco", "tid"), "250.00", "बिल-१", Setting("moco", "secretKey"), "");
-            using (var response = HttpHelper.PostData(BaseUrl + "/transaction/qr", moco.getBody()))
+            using (var response = HttpHelper.PostData(BaseUrl + "/transaction/qr", PaymentTests.Moco("बिल-१").getBody()))
                 Assert.Equal("बिल-१", JObject.Parse(new StreamReader(response.GetResponseStream()).ReadToEnd()).Value<string>("referenceNumber"));
         }
     }

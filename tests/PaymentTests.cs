@@ -20,7 +20,7 @@ namespace ComFunctionsLib.Tests
             new HamroPay(Setting("hamropay", "merchantId"), "bill-" + Guid.NewGuid().ToString("N"), "dynamic", "Kathmandu", "Store 1", "Counter 1", 500,
                 Setting("hamropay", "clientId"), Setting("hamropay", "clientApiKey"), secret ?? Setting("hamropay", "secretKey"), "");
 
-        static Moco Moco(string reference, string secret = null) =>
+        public static Moco Moco(string reference, string secret = null) =>
             new Moco(BaseUrl, null, Setting("moco", "mid"), Setting("moco", "oid"), Setting("moco", "tid"), "250.00", reference, secret ?? Setting("moco", "secretKey"), "");
 
         public static NepalPay NepalPay(string conString = "", string pfx = null, string baPassword = null) =>
