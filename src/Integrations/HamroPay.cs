@@ -87,7 +87,6 @@ namespace ComFunctionsLib.Integrations
         public async Task<TranStatusResponse> CheckTransactionStatus(string guid = "", System.Threading.CancellationTokenSource cts = null)
         {
             var url = hamroPayBaseUrl + "/v1/qr/transaction";
-            var result = "";
             // The transaction token sent here is the same guid that goes into the signature, so
             // the two must not diverge.
             dynamic body = new { merchantId, transactionToken = guid}; 

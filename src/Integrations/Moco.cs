@@ -94,7 +94,6 @@ namespace ComFunctionsLib.Integrations{
         {
             string qrMessage = string.Empty;
             string traceId = string.Empty;
-            string errorMessage = string.Empty;
             // Set before getBody because the body hash includes the timestamp.
             timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
             var body = getBody();

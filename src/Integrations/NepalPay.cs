@@ -270,8 +270,7 @@ namespace ComFunctionsLib.Integrations
         /// </summary>
         public static string GetNepalPayAccessToken(string BaseUrl, string BAUserId, string BAPassword, string UAUserId, string UAPassword, string ConString)
         {
-            string accessToken = "Basic " + ImsCryptoService.Base64String(BAUserId + ":" + BAPassword);
-            return accessToken;
+            return "Basic " + ImsCryptoService.Base64String(BAUserId + ":" + BAPassword);
         }
         //-----------------------------------------------------------------------------------------------------------
     }

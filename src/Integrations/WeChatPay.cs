@@ -121,9 +121,6 @@ namespace ComFunctionsLib.Integrations
             // 0.29*100 truncates to 28.
             var amt = Convert.ToInt32(Math.Truncate(BillAmount));
             var cents = Convert.ToInt32((BillAmount - amt) * 100);
-            // vat and refufVat are formatted but are not included in the signed body.
-            var vat = VatAmount.ToString("#0.00");
-            var refufVat = VatRefund.ToString("#0.00");
             var timestamp = Convert.ToInt32(DateTime.Now.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
             var body = new
             {

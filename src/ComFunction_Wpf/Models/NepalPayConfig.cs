@@ -19,7 +19,6 @@ namespace ComFunction_Wpf.Models
         private string _socketApiToken;
         private string _terminalCode;
         private string _publicKey;
-        private string _socketApiKey;
 
         public string certificatePwd
         {

@@ -70,12 +70,10 @@ namespace ComFunctionsLib.Integrations.Loyalty
                 token = "Bearer " + token;
             }
             var mobileNo = Uri.EscapeUriString(memberId);
-            var issueAmount = Uri.EscapeUriString(points.ToString());
             var billAmount = Uri.EscapeUriString(billamount.ToString());
             var billno = Uri.EscapeUriString(billNo);
-            var reference = Uri.EscapeUriString(merchantTranId);
-            // The query uses the raw points and merchantTranId, not the escaped issueAmount and
-            // reference values. billAmount is formatted with the current culture.
+            // points and merchantTranId go into the query unescaped. billAmount is formatted with
+            // the current culture.
             var response = await (baseUrl + $"/sikka/issue?mobile={mobileNo}&amount={points}&bill_amount={billAmount}&bill_number={billno}&merchant_transaction_id={merchantTranId}").PostDataAsync(null, token);
             var web = await response.parseWebResponse<JObject>();
             ComFunctionLog.WriteLog("EarnSikka Issue Response : " + web.Message);
@@ -101,10 +99,8 @@ namespace ComFunctionsLib.Integrations.Loyalty
                 token = "Bearer " + token;
             }
             var mobileNo = Uri.EscapeUriString(memberId);
-            var redeemAmount = Uri.EscapeUriString(points.ToString());
             var billAmount = Uri.EscapeUriString(billamount.ToString());
             var billno = Uri.EscapeUriString(billNo);
-            var reference = Uri.EscapeUriString(merchantTranId);
             // As in issue, amount and merchant_transaction_id are placed into the query unescaped.
             var response = await (baseUrl + $"/sikka/redeem?mobile={mobileNo}&amount={points}&bill_amount={billAmount}&bill_number={billno}&merchant_transaction_id={merchantTranId}").PostDataAsync(null, token);
             var web = await response.parseWebResponse<JObject>();
