@@ -28,7 +28,7 @@ namespace ComFunctionsLib.Helpers
             byte[] buffer = Encoding.UTF8.GetBytes(dataBody);
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/json";
-            httpWebRequest.ContentLength = (long)buffer.Length;
+            httpWebRequest.ContentLength = buffer.Length;
             httpWebRequest.UserAgent = "VELLENO Software";
             httpWebRequest.Timeout = 10000;
             if (!string.IsNullOrEmpty(AuthToken))

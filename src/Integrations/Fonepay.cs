@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using ComFunctionsLib.Helpers;
 using IMSExtentionLibrary;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
@@ -55,7 +54,7 @@ namespace ComFunctionsLib.Integrations
                 prn = guid.Coalesce(prn),
                 dataValidation = ImsCryptoService.HMAC_SHA512(guid.Coalesce(prn) + "," + merchantCode, this.secretKey)
             };
-            var result = await statusUrl.PostDataAsync(JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(payload)), "", null, null, cts).parseWebResponse();
+            var result = await statusUrl.PostDataAsync(payload, "", null, null, cts).parseWebResponse();
             if (result.IsSuccess)
             {
                 var responseData = result.result;

@@ -109,7 +109,7 @@ namespace ComFunctionsLib.Integrations{
                 // is compatible with the stream type.
                 var config = await callbackData.Content.ReadAsStreamAsync();
 
-                return new QrPayloadResponse<T>(true, null, qrMessage, traceId, (object)config as T);              
+                return new QrPayloadResponse<T>(true, null, qrMessage, traceId, config as T);              
             }
             else
             {
