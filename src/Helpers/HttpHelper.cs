@@ -123,8 +123,8 @@ namespace ComFunctionsLib.Helpers
 
                 var response = await client.SendAsync(Request, cts.Token);
 
-                var spandTime = (DateTime.Now - requestTime).TotalMilliseconds.ToString().PadLeft(12, ' ');
-                ComFunctionLog.WriteLog($"Response Time (ms) : {spandTime}, Host : {Request.RequestUri.Host}, EndPoint : {Request.RequestUri.Segments.Last()}", "ResponseTimeLog.txt");
+                var spentTime = (DateTime.Now - requestTime).TotalMilliseconds.ToString().PadLeft(12, ' ');
+                ComFunctionLog.WriteLog($"Response Time (ms) : {spentTime}, Host : {Request.RequestUri.Host}, EndPoint : {Request.RequestUri.Segments.Last()}", "ResponseTimeLog.txt");
                 return response;
             }
 

@@ -76,9 +76,9 @@ namespace ComFunctionsLib.Integrations
             // null; on failure both are null and the provider's message is returned.
             if (message.IsSuccess)
             {
-                JObject IdentityToken = message.result;
-                qrString = IdentityToken.GetValue("qrString")?.ToString() ?? "";
-                IdempotentId = IdentityToken.GetValue("idempotentId")?.ToString() ?? "";
+                JObject result = message.result;
+                qrString = result.GetValue("qrString")?.ToString() ?? "";
+                IdempotentId = result.GetValue("idempotentId")?.ToString() ?? "";
                 return new QrPayloadResponse<T>(true, null, qrString, IdempotentId, default(T));
             }
             else

@@ -83,8 +83,8 @@ namespace ComFunctionsLib.Integrations{
                 // Only a "success" status counts as completed; any other outcome, including
                 // pending, is returned as Exception.
                 if (StringFunctions.EqualsIgonoreCase(result.Value<string>("txnStatus"), "success")){
-                    var istonTraceId = result.Value<string>("txnID");
-                    return (new TranStatusResponse(PaymentStatus.Completed, "Payment Successfull", istonTraceId));
+                    var txnId = result.Value<string>("txnID");
+                    return (new TranStatusResponse(PaymentStatus.Completed, "Payment Successfull", txnId));
                 }
             }
             return new TranStatusResponse(PaymentStatus.Exception, message.Message, null);
@@ -97,9 +97,9 @@ namespace ComFunctionsLib.Integrations{
             // Set before getBody because the body hash includes the timestamp.
             timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
             var body = getBody();
-            var callbackData = await HttpHelper.PostDataAsync(mocoBaseUrl + "/transaction/qr", body, "", null, null, cts);
+            var response = await HttpHelper.PostDataAsync(mocoBaseUrl + "/transaction/qr", body, "", null, null, cts);
 
-            if (callbackData.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode)
             {
                 qrMessage = "";
                 // No trace id comes from the provider here, so the local reference number stands
@@ -107,13 +107,13 @@ namespace ComFunctionsLib.Integrations{
                 traceId = referenceNumber;
                 // The raw response stream is passed back as config; the cast yields null unless T
                 // is compatible with the stream type.
-                var config = await callbackData.Content.ReadAsStreamAsync();
+                var config = await response.Content.ReadAsStreamAsync();
 
                 return new QrPayloadResponse<T>(true, null, qrMessage, traceId, config as T);              
             }
             else
             {
-                var res = await HttpHelper.parseWebResponse<JObject>(callbackData);
+                var res = await HttpHelper.parseWebResponse<JObject>(response);
                 return new QrPayloadResponse<T>(false, res.Message, null,null, default(T)); 
             }
         }

@@ -18,7 +18,7 @@ namespace ComFunction_Wpf.Models
         private string _socketStatusEndpoint;
         private string _socketApiToken;
         private string _terminalCode;
-        private string _publicKey;
+        private string _socketPublicKey;
 
         public string certificatePwd
         {
@@ -52,8 +52,8 @@ namespace ComFunction_Wpf.Models
 
         public string socketPublicKey
         {
-            set { _publicKey = value; OnPropertyChanged("socketPublicKey"); }
-            get { return _publicKey; }
+            set { _socketPublicKey = value; OnPropertyChanged("socketPublicKey"); }
+            get { return _socketPublicKey; }
         }
 
         public string socketApiToken
