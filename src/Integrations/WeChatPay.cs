@@ -117,8 +117,7 @@ namespace ComFunctionsLib.Integrations
         public async Task<QrPayloadResponse<T>> getQrPayload<T>(CancellationTokenSource cts = null) where T : class
         {
             // The amount is split into whole and cent parts, e.g. 123.45 gives amount 123 and cent
-            // 45. Because of binary floating point, the cents can come out one lower, e.g.
-            // 0.29*100 truncates to 28.
+            // 45. Convert.ToInt32 rounds the cents to the nearest whole, so 0.29 gives 29.
             var amt = Convert.ToInt32(Math.Truncate(BillAmount));
             var cents = Convert.ToInt32((BillAmount - amt) * 100);
             var timestamp = Convert.ToInt32(DateTime.Now.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
